@@ -38,6 +38,20 @@ namespace Spotlight.Client
     }
 
     /// <summary>
+    /// A slider for a percentage, 0 to 100, that shows its whole-number value while it is dragged.
+    /// </summary>
+    public class FormattedSlider : System.Windows.Controls.Slider
+    {
+        public FormattedSlider()
+        {
+            Minimum = 0;
+            Maximum = 100;
+            AutoToolTipPlacement = AutoToolTipPlacement.TopLeft;
+            AutoToolTipPrecision = 0;
+        }
+    }
+
+    /// <summary>
     /// Interaction logic for FormSettings.xaml
     /// </summary>
     public partial class FormSettings : VideoOS.Platform.UI.Controls.VideoOSWindow
