@@ -422,9 +422,9 @@ namespace Spotlight.Background
 			if (LicenseStatus.Unlicensed) { return; }
 			try
 			{
-				// Viewers are tracked only in the client's live mode (Mode.ClientSetup), so no
+				// Viewers are tracked only in the client's live mode (Mode.ClientLive), so no
 				// overlays are drawn in setup.
-				if (EnvironmentManager.Instance.Mode != Mode.ClientSetup) { return; }
+				if (EnvironmentManager.Instance.Mode != Mode.ClientLive) { return; }
 				//responsible for registering new image viewer add ons (video hooks) as they are created
 				if (!_activeImageViewerAddOns.Contains(addOn))
 				{
@@ -569,7 +569,7 @@ namespace Spotlight.Background
 
 		private void DrawSpotlightOverlay(ImageViewerAddOn addOn, Color color, double opacity, double thickness)
 		{
-			if (EnvironmentManager.Instance.Mode != Mode.ClientSetup) { return; }
+			if (EnvironmentManager.Instance.Mode != Mode.ClientLive) { return; }
 
 			var addOnSize = GetAddOnSize(addOn);
 
@@ -636,7 +636,7 @@ namespace Spotlight.Background
 
 		private void UpdateShapeOverlay(ImageViewerAddOn addOn, List<System.Windows.Shapes.Shape> shapes)
 		{
-			if (EnvironmentManager.Instance.Mode != Mode.ClientSetup) { return; }
+			if (EnvironmentManager.Instance.Mode != Mode.ClientLive) { return; }
 			// The first draw adds a shape group and remembers its id. Later draws update that
 			// group instead of stacking new ones.
 			if (!_dicShapes.ContainsKey(addOn))
@@ -1011,7 +1011,7 @@ namespace Spotlight.Background
 					mapping.Keyword, data.MessageType, data.Name, data.Message, data.Source.Name);
 				// Views and overlays are handled only in the live client. Speech plays in any mode
 				// when AllowTTS is set.
-				if (EnvironmentManager.Instance.Mode == Mode.ClientSetup)
+				if (EnvironmentManager.Instance.Mode == Mode.ClientLive)
 				{
 					OpenSpotlightView(mapping.ViewSetting);
 					CreateSpotlightOverlay(data, mapping);
@@ -1118,13 +1118,13 @@ namespace Spotlight.Background
 
 		public static void LoadVoice(SpeechSynthesizer synthesizer, string voice)
 		{
-			// The voice string takes the form "culture|gender", for example "en-US|Female". Split
-			// always returns at least one part, so the culture part is always read, and an unknown
-			// culture name throws here.
+			// The voice string takes the form "culture|gender", for example "en-US|Female". The
+			// culture is read only from that form; any other voice string, such as a Piper model
+			// name, keeps en-US.
 			var voiceParts = voice.Split('|');
 			VoiceGender gender = VoiceGender.Neutral;
 			CultureInfo cult = CultureInfo.GetCultureInfo("en-US");
-			if (voiceParts.Length >= 1) cult = CultureInfo.GetCultureInfo(voiceParts[0].TrimEnd());
+			if (voiceParts.Length >= 2) cult = CultureInfo.GetCultureInfo(voiceParts[0].TrimEnd());
 			if (voiceParts.Length >= 2)
 			{
 				switch (voiceParts[1].TrimStart())
@@ -1157,6 +1157,7 @@ namespace Spotlight.Background
 				// ValidateLicense leaves the plugin unlicensed.
 				if (validationResult == "Validation successful")
 				{
+					License = _licManager.LoadLicense(LicenseString);
 					// The macAddress feature holds several addresses separated by '/'. Single
 					// throws if the feature is missing or appears twice, and that lands in the
 					// catch as unlicensed.

@@ -240,8 +240,8 @@ namespace Spotlight.Client
 		}
 
 		/// <summary>
-		/// For each view setting, the first mapping whose view setting equals it is pointed at that
-		/// list instance, so the saved mapping references the same object as the list.
+		/// For each view setting, every mapping whose view setting equals it is pointed at that
+		/// list instance, so the saved mappings reference the same object as the list.
 		/// </summary>
 		private void UpdateMappings()
 		{
@@ -252,7 +252,6 @@ namespace Spotlight.Client
 					if (viewSetting.Equals(mapping.ViewSetting))
 					{
 						mapping.ViewSetting = viewSetting;
-						break;
 					}
 				}
 			}

@@ -347,6 +347,7 @@ namespace Spotlight.Client
                 Model.Settings loadedSettings = XmlUtility.Deserialize<Model.Settings>(json);
                 _tempSettings = loadedSettings;
                 _tempSettings.UsePrivate = previousPrivate;
+                DataContext = _tempSettings;
                 
                 UpdateUI();
             }

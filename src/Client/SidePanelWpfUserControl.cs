@@ -32,6 +32,7 @@ namespace Spotlight.Client
                 // step with UsePrivate.
                 privateSettingsCheckbox.IsChecked = SpotlightBackgroundPlugin.UserSettings.UsePrivate;
                 DataContext = SpotlightBackgroundPlugin.UserSettings;
+                LicenseStatusText.Visibility = SpotlightBackgroundPlugin.LicenseStatus.Licensed ? Visibility.Hidden : Visibility.Visible;
             }
             catch (Exception ex)
             {
