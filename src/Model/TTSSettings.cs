@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Speech.Synthesis;
 using System.Threading.Tasks;
@@ -48,12 +49,19 @@ namespace Spotlight.Model
 
 		/// <summary>
 		/// When Voice names a Piper model, that model becomes VoiceModel and Piper speaks;
-		/// otherwise the installed voices do.
+		/// otherwise the installed voices do. The model is loaded from its folder (named by its
+		/// key) under bin/piper, Piper's working directory, or downloaded there first. A failure
+		/// is left to the caller.
 		/// </summary>
 		public async Task GetModel()
 		{
 			var model = (await PiperDownloader.GetHuggingFaceModelList()).Values.FirstOrDefault(x => x.Name == Voice);
-			if (model != null) VoiceModel = model;
+			if (model != null)
+			{
+				var workDir = Path.Combine(SpotlightDefinition.PluginDirectory, "bin", "piper");
+				var modelDir = Path.Combine(workDir, model.Key);
+				VoiceModel = Directory.Exists(modelDir) ? await VoiceModel.LoadModel(modelDir) : await model.DownloadModel(workDir);
+			}
 			UsePiper = model != null;
 		}
 	}

@@ -25,5 +25,11 @@ namespace Spotlight.Model
 		{
 			return Name?.GetHashCode() ?? 0;
 		}
+
+		/// <summary>The name, which the view settings editor lists.</summary>
+		public override string ToString()
+		{
+			return Name;
+		}
 	}
 }

@@ -1,6 +1,7 @@
 // Stand-in for PiperSharp, the wrapper around the Piper speech engine. The real library downloads
 // the engine and its voice models from the internet and renders speech with them; here no model
-// hub is reached, so no model is listed, and the wave provider renders no audio.
+// hub is reached, so no model is listed, loaded or downloaded, and the wave provider renders no
+// audio.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -12,7 +13,14 @@ namespace PiperSharp.Models
 {
 	public class VoiceModel
 	{
+		public string Key { get; set; }
 		public string Name { get; set; }
+
+		/// <summary>Reads a model back from the folder it was downloaded to; no model is on disk with this stand-in.</summary>
+		public static Task<VoiceModel> LoadModel(string directory)
+		{
+			throw new NotSupportedException("Voice models cannot be loaded with this stand-in");
+		}
 	}
 }
 
@@ -27,6 +35,12 @@ namespace PiperSharp
 		public static Task<Dictionary<string, VoiceModel>> GetHuggingFaceModelList()
 		{
 			return Task.FromResult(new Dictionary<string, VoiceModel>());
+		}
+
+		/// <summary>Downloads a model's files into a folder of its key under saveModelTo; no model hub is reached with this stand-in.</summary>
+		public static Task<VoiceModel> DownloadModel(this VoiceModel model, string saveModelTo)
+		{
+			throw new NotSupportedException("Voice models cannot be downloaded with this stand-in");
 		}
 	}
 
