@@ -711,13 +711,13 @@ namespace Spotlight.Background
 					{
 						if (DateTime.Now >= startTime.AddSeconds(UserSettings.TTSSettings.TimeoutSeconds))
 							break;
-						SpeakTTSMessage(evalMessage);
+						await SpeakTTSMessage(evalMessage);
 						System.Threading.Thread.Sleep(UserSettings.TTSSettings.PauseSeconds * 1000);
 					}
 				}
 				else
 				{
-					SpeakTTSMessage(evalMessage);
+					await SpeakTTSMessage(evalMessage);
 				}
 				lock (_activeTTSMessages)
 				{
@@ -726,7 +726,7 @@ namespace Spotlight.Background
 			});
 		}
 
-		private async void SpeakTTSMessage(string message)
+		private async Task SpeakTTSMessage(string message)
 		{
 			if (!UserSettings.TTSSettings.UsePiper)
 			{
@@ -982,7 +982,7 @@ namespace Spotlight.Background
 				if (!(UserSettings.ScanName && header.Name.Equals(mapping.Keyword)) &&
 					!(UserSettings.ScanMessage && header.Message.Equals(mapping.Keyword)) &&
 					!(UserSettings.ScanSource && header.Source.Name.Equals(mapping.Keyword)) &&
-					!(UserSettings.ScanTag && header.CustomTag.Equals(mapping.Keyword)) &&
+					!(UserSettings.ScanTag && header.CustomTag?.Equals(mapping.Keyword) == true) &&
 					!(UserSettings.ScanType && header.Type.Equals(mapping.Keyword)))
 				{
 					return false;
@@ -993,7 +993,7 @@ namespace Spotlight.Background
 				if (!(UserSettings.ScanName && header.Name.Contains(mapping.Keyword)) &&
 					!(UserSettings.ScanMessage && header.Message.Contains(mapping.Keyword)) &&
 					!(UserSettings.ScanSource && header.Source.Name.Contains(mapping.Keyword)) &&
-					!(UserSettings.ScanTag && header.CustomTag.Contains(mapping.Keyword)) &&
+					!(UserSettings.ScanTag && header.CustomTag?.Contains(mapping.Keyword) == true) &&
 					!(UserSettings.ScanType && header.Type.Contains(mapping.Keyword)))
 				{
 					return false;

@@ -94,16 +94,21 @@ namespace Spotlight.Client
                 {
                     // Piper model names are fetched in the background and appended after the
                     // sorted installed voices, not sorted in. A null name becomes an empty entry.
-                    // ItemsSource is replaced with a new list on the UI thread because a plain
-                    // List raises no change notifications.
+                    // They are appended on the UI thread, after this constructor has read the list,
+                    // and ItemsSource is replaced with a new list because a plain List raises no
+                    // change notifications. A failed fetch is logged.
                     Task.Run(async () =>
                     {
-                        foreach (var c in (await PiperDownloader.GetHuggingFaceModelList()).Values)
+                        var models = (await PiperDownloader.GetHuggingFaceModelList()).Values;
+                        Dispatcher.Invoke(() =>
                         {
-                            voiceOptions.Add(c.Name ?? "");
-                        }
-                        Dispatcher.Invoke(() => voiceDropdown.ItemsSource = voiceOptions.Distinct().ToList());
-                    });
+                            foreach (var c in models)
+                            {
+                                voiceOptions.Add(c.Name ?? "");
+                            }
+                            voiceDropdown.ItemsSource = voiceOptions.Distinct().ToList();
+                        });
+                    }).ContinueWith(t => Logger.Error(t.Exception, "Could not fetch the Piper voice models"), TaskContinuationOptions.OnlyOnFaulted);
                 }
 
                 voiceDropdown.ItemsSource = voiceOptions.Distinct().ToList();
@@ -257,8 +262,8 @@ namespace Spotlight.Client
         private void AllowSpeechCheckBox_Click(object sender, RoutedEventArgs e)
         {
             // Flips each control instead of reading AllowTTS. They stay in step because the
-            // OneTime bindings set the starting state and every click changes the check state
-            // once.
+            // OneTime bindings set the starting state, UpdateUI sets it again after an import, and
+            // every click changes the check state once.
             repeatSpeechCheckBox.IsEnabled = !repeatSpeechCheckBox.IsEnabled;
             repititionsInput.IsEnabled = !repititionsInput.IsEnabled;
             timeoutInput.IsEnabled = !timeoutInput.IsEnabled;
@@ -267,7 +272,8 @@ namespace Spotlight.Client
 
         /// <summary>
         /// Writes each value into its control. The controls' two-way bindings pass the values on to
-        /// the DataContext object.
+        /// the DataContext object. The speech controls' enabled state and the scan indicators
+        /// follow the values too.
         /// </summary>
         private void UpdateUI()
         {
@@ -288,6 +294,11 @@ namespace Spotlight.Client
             timeoutInput.Text = _tempSettings.TTSSettings.TimeoutSeconds.ToString();
             pauseInput.Text = _tempSettings.TTSSettings.PauseSeconds.ToString();
             voiceSpeedSlider.Value = _tempSettings.TTSSettings.VoiceSpeed;
+            repeatSpeechCheckBox.IsEnabled = _tempSettings.AllowTTS;
+            repititionsInput.IsEnabled = _tempSettings.AllowTTS;
+            timeoutInput.IsEnabled = _tempSettings.AllowTTS;
+            pauseInput.IsEnabled = _tempSettings.AllowTTS;
+            SetScanningIndicators();
         }
 
         private void ExportSettingsButton_Click(object sender, RoutedEventArgs e)
@@ -338,18 +349,26 @@ namespace Spotlight.Client
 
             if (result == true)
             {
-                string path = dialog.FileName;
-                string json = File.ReadAllText(path);
+                try
+                {
+                    string path = dialog.FileName;
+                    string json = File.ReadAllText(path);
 
-                // The imported file never changes UsePrivate; the value in effect before the
-                // import is kept.
-                bool previousPrivate = _tempSettings.UsePrivate;
-                Model.Settings loadedSettings = XmlUtility.Deserialize<Model.Settings>(json);
-                _tempSettings = loadedSettings;
-                _tempSettings.UsePrivate = previousPrivate;
-                DataContext = _tempSettings;
-                
-                UpdateUI();
+                    // The imported file never changes UsePrivate; the value in effect before the
+                    // import is kept.
+                    bool previousPrivate = _tempSettings.UsePrivate;
+                    Model.Settings loadedSettings = XmlUtility.Deserialize<Model.Settings>(json) ?? throw new InvalidDataException("No settings in " + path);
+                    _tempSettings = loadedSettings;
+                    _tempSettings.UsePrivate = previousPrivate;
+                    DataContext = _tempSettings;
+                    
+                    UpdateUI();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Could not import settings");
+                    EnvironmentManager.Instance.ExceptionDialog("Unable to import settings", ex);
+                }
             }
         }
 

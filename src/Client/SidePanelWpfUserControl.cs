@@ -16,8 +16,8 @@ namespace Spotlight.Client
     public partial class SidePanelWpfUserControl : VideoOS.Platform.Client.SidePanelWpfUserControl
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private FormSettings settingsWindow;
-        private FormMappings mappingsWindow;
+        private static FormSettings settingsWindow;
+        private static FormMappings mappingsWindow;
 
         public SidePanelWpfUserControl()
         {
@@ -50,8 +50,8 @@ namespace Spotlight.Client
 
         private void buttonSettings_Click(object sender, RoutedEventArgs e)
         {
-            // FormSettings.open is static, so this relies on one settings window per process;
-            // settingsWindow is only non-null after this branch has run once.
+            // FormSettings.open is static, so there is one settings window per process;
+            // settingsWindow is static too, so every panel reaches the window that is open.
             if (!FormSettings.open)
             {
                 settingsWindow = new FormSettings(this);

@@ -31,7 +31,7 @@ namespace Spotlight.Milestone
                 {
                     if (!settingsDict.ContainsKey(element.Name))
                         settingsDict.Add(element.Name, element.InnerText);
-                    else
+                    else if (element.Name == key)
                         settingsDict[element.Name] = value;
                 }
             }
