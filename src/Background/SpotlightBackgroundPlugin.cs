@@ -377,7 +377,7 @@ namespace Spotlight.Background
 				{
 					// The list is copied under the lock and then iterated outside it, so a viewer
 					// closing during the loop does not invalidate the enumeration.
-					ImageViewerAddOn[] liveImageViewerAddOns = new ImageViewerAddOn[] { };
+					ImageViewerAddOn[] liveImageViewerAddOns;
 					lock (_activeImageViewerAddOns)
 					{
 						liveImageViewerAddOns = new ImageViewerAddOn[_activeImageViewerAddOns.Count];
@@ -523,7 +523,7 @@ namespace Spotlight.Background
 			{
 				if (_activeImageViewerAddOns.Count > 0)
 				{
-					ImageViewerAddOn[] liveImageViewerAddOns = new ImageViewerAddOn[] { };
+					ImageViewerAddOn[] liveImageViewerAddOns;
 					lock (_activeImageViewerAddOns)
 					{
 						liveImageViewerAddOns = new ImageViewerAddOn[_activeImageViewerAddOns.Count];
@@ -698,8 +698,8 @@ namespace Spotlight.Background
 					Regex rx = new Regex(@"{{(\w*)}}");
 					MatchEvaluator evaluator = delegate (Match match) { return EvaluateDynamicMessageRegexMatch(match, data); };
 					evalMessage = rx.Replace(evalMessage, evaluator);
-					var stopTime = DateTime.Now - startTime;
-					Logger.Debug("Filled dynamic message in {dur} milliseconds", stopTime.TotalMilliseconds);
+					var elapsed = DateTime.Now - startTime;
+					Logger.Debug("Filled dynamic message in {dur} milliseconds", elapsed.TotalMilliseconds);
 				}
 				if (UserSettings.TTSSettings.ShouldRepeat)
 				{
@@ -858,8 +858,8 @@ namespace Spotlight.Background
 								Screen = screenToUse,
 								Window = windowToUse,
 								View = viewSetting.View,
-								Width = (int)(SystemParameters.PrimaryScreenWidth * ((double)viewSetting.DialogSize / 100.0)),
-								Height = (int)(SystemParameters.PrimaryScreenHeight * ((double)viewSetting.DialogSize / 100.0)),
+								Width = (int)(SystemParameters.PrimaryScreenWidth * (viewSetting.DialogSize / 100.0)),
+								Height = (int)(SystemParameters.PrimaryScreenHeight * (viewSetting.DialogSize / 100.0)),
 								MultiWindowCommand = viewSetting.Command 
 							};
 						} else
@@ -895,11 +895,11 @@ namespace Spotlight.Background
 				// added after it.
 				cameraFQIDs.Add(eventHeader.Source.FQID);
 
-				if (ev is AnalyticsEvent)
+				if (ev is AnalyticsEvent analyticsEvent)
 				{
-					description = ((AnalyticsEvent)ev).Description;
-					location = ((AnalyticsEvent)ev).Location;
-					foreach (Reference reference in ((AnalyticsEvent)ev).ReferenceList)
+					description = analyticsEvent.Description;
+					location = analyticsEvent.Location;
+					foreach (Reference reference in analyticsEvent.ReferenceList)
 					{
 						cameraFQIDs.Add(reference.FQID);
 					}
@@ -1064,8 +1064,7 @@ namespace Spotlight.Background
 
 		private Color GetColor(ImageViewerAddOn addOn)
 		{
-			var color = _dicMappings[addOn].Color;
-			return color;
+			return _dicMappings[addOn].Color;
 		}
 		#endregion
 
