@@ -157,8 +157,8 @@ namespace Spotlight.Client
 				var itemsToRemove = KeywordGrid.SelectedItems.Cast<Mapping>().ToList();
 				foreach (Mapping item in itemsToRemove)
 				{
-					var myGrid = KeywordGrid.ItemsSource as ObservableCollection<Mapping>;
-					myGrid?.Remove(item);
+					var gridMappings = KeywordGrid.ItemsSource as ObservableCollection<Mapping>;
+					gridMappings?.Remove(item);
 				}
 
 				KeywordGrid.ItemsSource = _tempSettings.Mappings;
@@ -322,8 +322,8 @@ namespace Spotlight.Client
 
 			try
 			{
-				var selectedItem = _selectedViewSetting.View.ObjectId;
-				_selectedView = SpotlightBackgroundPlugin.Views.SingleOrDefault(x => x.FQID.ObjectId == selectedItem);
+				var selectedViewId = _selectedViewSetting.View.ObjectId;
+				_selectedView = SpotlightBackgroundPlugin.Views.SingleOrDefault(x => x.FQID.ObjectId == selectedViewId);
 			}
 			catch (Exception)
 			{

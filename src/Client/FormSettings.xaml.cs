@@ -102,9 +102,9 @@ namespace Spotlight.Client
                         var models = (await PiperDownloader.GetHuggingFaceModelList()).Values;
                         Dispatcher.Invoke(() =>
                         {
-                            foreach (var c in models)
+                            foreach (var model in models)
                             {
-                                voiceOptions.Add(c.Name ?? "");
+                                voiceOptions.Add(model.Name ?? "");
                             }
                             voiceDropdown.ItemsSource = voiceOptions.Distinct().ToList();
                         });
@@ -320,7 +320,7 @@ namespace Spotlight.Client
                 {
                     // SaveFileDialog.OpenFile creates or truncates the file, so an existing file
                     // is overwritten.
-                    using (FileStream fs = (FileStream)dialog.OpenFile())
+                    using (Stream fs = dialog.OpenFile())
                     {
                         // Exports the live UserSettings, not unsaved edits in this form. Import
                         // reads the file back with XmlUtility.Deserialize, so both must use the
