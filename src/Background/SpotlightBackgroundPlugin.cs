@@ -671,7 +671,8 @@ namespace Spotlight.Background
 		private void PlaySpotlightTTS(EventAlarmData data, Mapping mapping)
 		{
 			// Each mapping can have at most one message in flight. A repeat match is dropped until
-			// that message finishes and removes itself.
+			// that message finishes (with a Piper voice, once its audio is playing, as Piper's
+			// playback is not awaited) and removes itself.
 			if (mapping != null && !_activeTTSMessages.ContainsKey(mapping))
 			{
 				lock (_activeTTSMessages)
@@ -711,13 +712,13 @@ namespace Spotlight.Background
 					{
 						if (DateTime.Now >= startTime.AddSeconds(UserSettings.TTSSettings.TimeoutSeconds))
 							break;
-						await SpeakTTSMessage(evalMessage);
+						SpeakTTSMessage(evalMessage);
 						System.Threading.Thread.Sleep(UserSettings.TTSSettings.PauseSeconds * 1000);
 					}
 				}
 				else
 				{
-					await SpeakTTSMessage(evalMessage);
+					SpeakTTSMessage(evalMessage);
 				}
 				lock (_activeTTSMessages)
 				{
@@ -726,7 +727,7 @@ namespace Spotlight.Background
 			});
 		}
 
-		private async Task SpeakTTSMessage(string message)
+		private async void SpeakTTSMessage(string message)
 		{
 			if (!UserSettings.TTSSettings.UsePiper)
 			{

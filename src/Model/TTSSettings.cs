@@ -33,10 +33,10 @@ namespace Spotlight.Model
 			return (int)Math.Round(VoiceSpeed / 5.0) - 10;
 		}
 
-		/// <summary>The speed as a Piper speaking rate, 0.5 to 1.5 times the model's own.</summary>
+		/// <summary>The speed as Piper's length scale, 1.5 (slowest) to 0.5 (fastest); 50 gives 1, the model's own pace.</summary>
 		public float GetVoiceSpeedForPiperConfiguration()
 		{
-			return 0.5f + VoiceSpeed / 100f;
+			return 1.5f - VoiceSpeed / 100f;
 		}
 
 		public static List<VoiceInfo> GetInstalledVoices()

@@ -50,7 +50,7 @@ namespace PiperSharp
 		public string WorkingDirectory { get; set; }
 		public VoiceModel Model { get; set; }
 		public bool UseCuda { get; set; }
-		/// <summary>How fast the voice speaks; 1 is the model's own rate.</summary>
+		/// <summary>Piper's length scale: a higher value speaks slower; 1 is the model's own pace.</summary>
 		public float SpeakingRate { get; set; } = 1;
 	}
 
