@@ -231,7 +231,8 @@ namespace Spotlight.Client
         {
             // Copies field by field into the existing copy, so the form's DataContext keeps the
             // same object. UsePrivate is not copied and keeps its current value. TTSSettings is
-            // taken over as the loaded instance.
+            // taken over as the loaded instance, so the DataContext is cleared and set again to
+            // point the TTSSettings bindings at it; setting the same object alone re-reads nothing.
             Model.Settings loadedSettings = XmlUtility.Deserialize<Model.Settings>(XmlUtility.FindConfig(SpotlightDefinition.SpotlightPluginId, "Settings", false));
             _tempSettings.ScanEvents = loadedSettings.ScanEvents;
             _tempSettings.ScanAlarms = loadedSettings.ScanAlarms;
@@ -246,6 +247,8 @@ namespace Spotlight.Client
             _tempSettings.MaxWindows = loadedSettings.MaxWindows;
             _tempSettings.AllowTTS = loadedSettings.AllowTTS;
             _tempSettings.TTSSettings = loadedSettings.TTSSettings;
+            DataContext = null;
+            DataContext = _tempSettings;
             UpdateUI();
         }
 
